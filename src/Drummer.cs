@@ -344,7 +344,8 @@ namespace Tordevex.Sounds
                 }
             }
 
-            FireStoppedEvent();
+            // Both threads have ended, so the event is raised here rather than left pending.
+            FireStopEventFromThread(null);
         }
 
         /// <summary>
