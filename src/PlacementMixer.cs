@@ -36,7 +36,18 @@ namespace Tordevex.Sounds {
 			}
 		}
 
-		public void Trim() {}
+		/// <summary>
+		/// Cuts the silent tail that the Position setter pads with: the stream ends after its last
+		/// non-silent frame.
+		/// </summary>
+		public void Trim() {
+			var buffer = _sourceStream.GetBuffer();
+			var length = _sourceStream.Length;
+			while (length > 0 && buffer[length - 1] == 0) {
+				length--;
+			}
+			_sourceStream.SetLength((length + BlockAlign - 1)/BlockAlign*BlockAlign);
+		}
 
 		public override WaveFormat WaveFormat {
 			get { return _waveFormat; }
@@ -120,6 +131,7 @@ namespace Tordevex.Sounds {
 				// Length may overshoot the requested value.
 				if (value > Length) {
 					// hack workaround for lazy mixdown writing past length
+					_sourceStream.Seek(0, SeekOrigin.End);
 					while (Length < value) {
 						_sourceStream.Write(_emptyBuffer, 0, _bufferSize);
 					}

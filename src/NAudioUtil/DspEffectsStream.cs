@@ -155,13 +155,19 @@ namespace Tordevex.Sounds.NAudioUtil
         {
             if (Enabled)
             {
+                // Each output frame takes one source frame, e.g. 16-bit stereo: 4 source bytes for
+                // 8 output bytes.
+                int inputFrameBytes = _inputBytesPerSample * _inputChannels;
+                int outputFrameBytes = _outputBytesPerSample * _outputChannels;
+                int sourceCount = count / outputFrameBytes * inputFrameBytes;
+
                 // The scratch buffer is kept between calls and only grown, never shrunk.
-                if (_sourceBuffer == null || _sourceBuffer.Length < count)
+                if (_sourceBuffer == null || _sourceBuffer.Length < sourceCount)
                 {
-                    _sourceBuffer = new byte[count];
+                    _sourceBuffer = new byte[sourceCount];
                 }
 
-                int numBytesRead = _sourceStream.Read(_sourceBuffer, 0, count);
+                int numBytesRead = _sourceStream.Read(_sourceBuffer, 0, sourceCount);
                 if (numBytesRead <= 0)
                 {
                     // Zero or less means the source is exhausted, so nothing is processed.
@@ -180,13 +186,10 @@ namespace Tordevex.Sounds.NAudioUtil
                     Process(ref inputLeft, ref inputRight);
                     // Output frames are 8 bytes (two floats), so source and target offsets advance
                     // at different rates.
-                    int startOfTargetByte = i * _outputBytesPerSample * _outputChannels;
-                    if (startOfTargetByte < array.Length - _inputBytesPerSample * _inputChannels)
-                    {
-                        WriteSamples(targetWaveBuffer, offset + startOfTargetByte, inputLeft, inputRight);
-                    }
+                    int startOfTargetByte = i * outputFrameBytes;
+                    WriteSamples(targetWaveBuffer, offset + startOfTargetByte, inputLeft, inputRight);
                 }
-                return count;
+                return numSamplesRead * outputFrameBytes;
             }
 
             return _sourceStream.Read(array, offset, count);
