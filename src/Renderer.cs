@@ -168,6 +168,7 @@ namespace Tordevex.Sounds
         {
             try
             {
+                _isAbort = false;
                 if (!Directory.Exists(_tempDirectory))
                     Directory.CreateDirectory(_tempDirectory);
 
@@ -498,7 +499,6 @@ namespace Tordevex.Sounds
             var pattern = _currentPattern;
 
             _isRendering = true;
-            _isAbort = false;
 
             var stepLengthMillis = CalculatePatternStepLengthMillis(pattern);
 
