@@ -81,6 +81,7 @@ namespace Tordevex.Sounds {
 
 		public void MixDown() {
 			try {
+				_isAbort = false;
 				if (!Directory.Exists(_tempDirectory)) {
 					Directory.CreateDirectory(_tempDirectory);
 				}
@@ -185,7 +186,6 @@ namespace Tordevex.Sounds {
 		private void RenderPattern() {
 			ProjectDataSet.PatternRow pattern = _currentPattern;
 			_isRendering = true;
-			_isAbort = false;
 			
 			// send tempo change event first, even though they aren't first in the queue necessarily
 			int midiTempo = (int) ((CalculatePatternStepLengthMillis(pattern)*1000) * pattern.Divisions);
