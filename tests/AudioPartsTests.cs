@@ -52,6 +52,9 @@ namespace Tordevex.Sounds.Tests
             // Frame i holds i/1000 on the left and -i/1000 on the right.
             var frames = Enumerable.Range(0, 1000).Select(i => new[] {i / 1000f, -i / 1000f}.Take(channels).ToArray()).ToArray();
             var format = bits == 16 ? new WaveFormat(48000, 16, channels) : WaveFormat.CreateIeeeFloatWaveFormat(48000, channels);
+            // With its defaults, volume 1 and pan 0, the effect leaves the sound as it is.
+            Assert.Equal(frames.SelectMany(frame => new[] {frame[0], frame.Last()}), ReadFloats(new DspEffectStream<VolumePanDspEffect>(Stream(format, frames))),
+                         (expected, actual) => Math.Abs(expected - actual) < 0.0001f);
             var stream = new DspEffectStream<VolumePanDspEffect>(Stream(format, frames));
             stream.Effect.Volume = 1;
             stream.Effect.Pan = -0.5f;

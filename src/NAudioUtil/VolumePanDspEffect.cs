@@ -4,8 +4,8 @@ namespace Tordevex.Sounds.NAudioUtil
     {
         private float _volume = 1; // 1.0f = 0dB
         private float _pan;
-        private float _leftVolume;
-        private float _rightVolume;
+        private float _leftVolume = 1; // the gains of the defaults, volume 1 and pan 0
+        private float _rightVolume = 1;
 
         public float Volume
         {
