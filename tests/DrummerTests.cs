@@ -167,7 +167,7 @@ namespace Tordevex.Sounds.Tests
             var fill = _project.AddPattern("Fill", 2, 2);
             _project.AddTrack(fill, _project.Snare, 1);
             _project.Part.Repeats = 2;
-            var second = _project.AddPart(fill, 3);
+            _project.AddPart(fill, 3);
             _project.AddPart(_project.Pattern, 0);
             // SortOrder, not row order, decides: this part comes first.
             _project.AddPart(fill, 1).SortOrder = -1;
