@@ -739,11 +739,12 @@ namespace Tordevex.Sounds
         /// <summary>
         /// Raises at most one event per pass, in a fixed priority order. It sleeps 1 ms only when
         /// nothing is pending. It returns only when no event is pending and _isAbort is set, so
-        /// recorded events are raised before it exits.
+        /// recorded events are raised before it exits, or once a newer event thread has taken its
+        /// place, which then raises what is pending.
         /// </summary>
         private void EventLoop()
         {
-            while (true)
+            while (_eventThread == Thread.CurrentThread)
             {
                 if (_eventInfo.FireStartedEvent)
                 {

@@ -202,6 +202,25 @@ namespace Tordevex.Sounds.Tests
         }
 
         [Fact]
+        public void PlayingASongAgainAfterItEndedRaisesEachEventOnce()
+        {
+            _project.AddTrack(_project.Pattern, _project.Kick, 0);
+            _project.Part.Repeats = 2;
+            // A handler that takes a while, as one that waits for a window's thread does.
+            _drummer.PatternPlayed += pattern => Thread.Sleep(20);
+
+            for (int i = 1; i <= 3; i++)
+            {
+                _drummer.Play(_project.Part, false);
+                WaitFor("stopped", i);
+                Thread.Sleep(100);
+
+                Assert.Equal(2 * i, Events().Count(e => e == "pattern Beat"));
+                Assert.Equal(i, Events().Count(e => e == "stopped"));
+            }
+        }
+
+        [Fact]
         public void ABadMetronomeFileThrowsAndTheOldClickStays()
         {
             File.WriteAllText(_project.Path("bad.wav"), "no wave");
