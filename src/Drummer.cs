@@ -256,6 +256,9 @@ namespace Tordevex.Sounds
         {
             if (_kit.ContainsKey(padRow))
             {
+                using (_kit[padRow])
+                {
+                }
                 _kit.Remove(padRow);
             }
         }
@@ -274,10 +277,15 @@ namespace Tordevex.Sounds
 
         /// <summary>
         /// Stores the song state before either thread starts, because PlaySongFromPart reads
-        /// _currentSong and _currentSongPart when it begins.
+        /// _currentSong and _currentSongPart when it begins. A playback that is still running is
+        /// stopped first, since its thread cannot be aborted.
         /// </summary>
         public void Play(ProjectDataSet.SongPartRow startAtPart, bool loopSong)
         {
+            if (_playThread != null && _playThread.IsAlive)
+            {
+                Stop();
+            }
             _isSongLooping = loopSong;
             _isAbort = false;
             _currentSong = startAtPart.SongRow;
@@ -291,6 +299,10 @@ namespace Tordevex.Sounds
 
         public void Play(ProjectDataSet.SongRow song, ProjectDataSet.PatternRow pattern, bool loop)
         {
+            if (_playThread != null && _playThread.IsAlive)
+            {
+                Stop();
+            }
             _isPatternLooping = loop;
             _isAbort = false;
             _currentSong = song;
@@ -406,7 +418,6 @@ namespace Tordevex.Sounds
             }
             // Parts are played in SortOrder, not in row order.
             Array.Sort(rows, new SongPartComparer());
-            _isAbort = false;
             ProjectDataSet.SongPartRow startingPart = _currentSongPart;
 
 
@@ -510,7 +521,6 @@ namespace Tordevex.Sounds
             }
 
             _isPlaying = true;
-            _isAbort = false;
 
             try
             {
@@ -578,6 +588,7 @@ namespace Tordevex.Sounds
             catch (Exception e)
             {
                 DebugOut.WriteException(e, "Error in Drummer.PlayPattern");
+                _isPlaying = false;
             }
         }
 

@@ -221,6 +221,39 @@ namespace Tordevex.Sounds.Tests
         }
 
         [Fact]
+        public void PlayingAnotherPatternWhileOneLoopsEndsTheFirstAndPlaysTheSecond()
+        {
+            _project.AddTrack(_project.Pattern, _project.Kick, 0);
+            var fill = _project.AddPattern("Fill", 1, 1);
+            _project.AddTrack(fill, _project.Snare, 0);
+
+            _drummer.Play(_project.Song, _project.Pattern, true);
+            WaitFor("step 1", 2);
+            _drummer.Play(_project.Song, fill, true);
+            Assert.True(SpinWait.SpinUntil(() => Played().Count(sample => sample == 2) >= 2, 10000), "no snare");
+            _drummer.Stop();
+
+            Assert.All(Played().SkipWhile(sample => sample == 1), sample => Assert.Equal(2, sample));
+        }
+
+        [Fact]
+        public void APadThatFailsToBuildEndsThePatternAndTheNextPlaySounds()
+        {
+            File.WriteAllText(_project.Path("bad.wav"), "no wave");
+            _project.AddTrack(_project.Pattern, _project.AddPad("Bad", _project.Path("bad.wav"), 40), 0);
+            _project.AddTrack(_project.Pattern, _project.Kick, 1);
+
+            _drummer.Play(_project.Song, _project.Pattern, false);
+            WaitFor("step 0");
+            Assert.True(SpinWait.SpinUntil(() => !_drummer.IsPlaying, 10000), "still playing");
+
+            _project.WriteWav("bad.wav", 0.3f);
+            _drummer.Play(_project.Song, _project.Pattern, false);
+            WaitFor("step 15");
+            Assert.Equal(new[] {3, 1}, Played());
+        }
+
+        [Fact]
         public void ABadMetronomeFileThrowsAndTheOldClickStays()
         {
             File.WriteAllText(_project.Path("bad.wav"), "no wave");
