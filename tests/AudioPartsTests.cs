@@ -70,6 +70,18 @@ namespace Tordevex.Sounds.Tests
                 // Panned left: the right side is turned down to (1 - 0.5) / 2.
                 Assert.Equal(frames[i].Last() * 0.25f, output[2 * i + 1], 0.0001f);
             }
+
+            // A read into the middle of a larger buffer fills only the bytes asked for.
+            var buffer = new byte[32];
+            Assert.Equal(16, new DspEffectStream<VolumePanDspEffect>(Stream(format, frames)).Read(buffer, 8, 16));
+            Assert.Equal(new[] {0, 0, 0, 0, 0.001f, frames[1].Last(), 0, 0}, new WaveBuffer(buffer).FloatBuffer.Take(8),
+                         (expected, actual) => Math.Abs(expected - actual) < 0.0001f);
+
+            // At half volume, a full pan turns the far side off instead of inverting it.
+            var effect = new VolumePanDspEffect {Volume = 0.5f, Pan = 1};
+            double left = 1, right = 1;
+            effect.Process(ref left, ref right);
+            Assert.Equal((0.0, 0.5), (left, right));
         }
 
         [Fact]

@@ -33,8 +33,8 @@ namespace Tordevex.Sounds.NAudioUtil
         /// </summary>
         private void RecalculateParameters()
         {
-            _leftVolume = Pan <= 0.0f ? Volume : (Volume - Pan) / 2.0f;
-            _rightVolume = Pan >= 0.0f ? Volume : (Pan + Volume) / 2.0f;
+            _leftVolume = Pan <= 0.0f ? Volume : Volume * (1 - Pan) / 2.0f;
+            _rightVolume = Pan >= 0.0f ? Volume : Volume * (1 + Pan) / 2.0f;
         }
 
         public void Process(ref double in1, ref double in2)
