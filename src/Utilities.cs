@@ -52,9 +52,10 @@ namespace Tordevex.Sounds
             // Create a FileStream object to write a stream to a file
             using (var fileStream = File.Create(fileFullPath, (int)stream.Length))
             {
-                // Fill the bytes[] array with the stream data
+                // Fill the bytes[] array with the stream data, all of it from its start
                 var bytesInStream = new byte[stream.Length];
-                stream.Read(bytesInStream, 0, bytesInStream.Length);
+                stream.Position = 0;
+                stream.ReadExactly(bytesInStream, 0, bytesInStream.Length);
 
                 // Use FileStream object to write to the specified file
                 fileStream.Write(bytesInStream, 0, bytesInStream.Length);

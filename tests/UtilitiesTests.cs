@@ -31,7 +31,11 @@ namespace Tordevex.Sounds.Tests
         {
             var project = new TestProject();
             using (var stream = Utilities.GetResourceStream("Metronome.WAV"))
+            {
+                // A stream that has been read from is still saved whole.
+                stream.ReadByte();
                 Utilities.SaveStreamToFile(project.Path("click.wav"), stream);
+            }
             Assert.True(Renderer.ValidateSampleFile(project.Path("click.wav")));
 
             Assert.Throws<FileNotFoundException>(() => Utilities.GetResourceStream("Missing.WAV"));
