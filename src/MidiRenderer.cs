@@ -155,6 +155,10 @@ namespace Tordevex.Sounds {
 				return;
 			Array.Sort(songParts, new SongPartComparer());
 			_sequence = new Sequence();
+			// A new sequence starts with no tracks, and with no tempo or meter written yet.
+			_eventTimeDeltaByTrack.Clear();
+			_tracksByPad.Clear();
+			_lastMidiTempo = _lastPatternBeats = _lastPatternBeatUnit = 0;
 			if (_midiFileFormat == 0)
 				CreateSingleTrack();
 			else
@@ -173,9 +177,7 @@ namespace Tordevex.Sounds {
 					}
 				}
 				partsRendered++;
-				// Progress divides by all song parts in the project, not just this song's, so it
-				// may stay below 100.
-				float percent = (100f * partsRendered) / _project.SongPart.Count;
+				float percent = (100f * partsRendered) / songParts.Length;
 				OnPercentChanged((int) percent);
 			}
 			OnPhaseChanged("Saving mixdown to disk");
@@ -221,11 +223,12 @@ namespace Tordevex.Sounds {
 							var midiVolume = (127*track.PadRow.Volume)/100;
 							var message = new ChannelMessage(ChannelCommand.NoteOn, _midiDrumChannel, midiNoteID,
 							                                 midiVolume);
-							// Each event carries the ticks elapsed since the previous event on the
-							// same track, then that track's counter resets to zero.
-							var midiEvent = new MidiEvent(message, (int) _eventTimeDeltaByTrack[eventTrack]);
+							// Each event carries the whole ticks elapsed since the previous event on
+							// the same track, which are taken off that track's counter, so the
+							// fraction of a tick left over counts toward the next event.
+							var midiEvent = new MidiEvent(message, (int) Math.Round(_eventTimeDeltaByTrack[eventTrack]));
 							eventTrack.Add(midiEvent);
-							_eventTimeDeltaByTrack[eventTrack] = 0;
+							_eventTimeDeltaByTrack[eventTrack] -= midiEvent.DeltaTicks;
 						}
 					}
 				}
@@ -234,31 +237,31 @@ namespace Tordevex.Sounds {
 					return;
 				}
 				// Example: with division 96, 4 divisions and beat unit 4, each step is 24 ticks; a
-				// beat unit of 8 gives 12.
-				double deltaForStep = _sequence.Division/pattern.Divisions;
+				// beat unit of 8 gives 12, and 5 divisions give 19.2.
+				double deltaForStep = (double) _sequence.Division/pattern.Divisions;
 				deltaForStep = deltaForStep*4/pattern.BeatUnit;
 				// In single-track format every pad shares the tempo track, so only the tempo
 				// track's delta is advanced, once per step.
 				if (_midiFileFormat != 0) {
 					foreach (ProjectDataSet.PadRow pad in _project.Pad.Select()) {
 						Track eventTrack = _tracksByPad[pad];
-						_eventTimeDeltaByTrack[eventTrack] = (int) _eventTimeDeltaByTrack[eventTrack] + deltaForStep;
+						_eventTimeDeltaByTrack[eventTrack] = _eventTimeDeltaByTrack[eventTrack] + deltaForStep;
 					}
 				}
-				_eventTimeDeltaByTrack[_tempoTrack] = (int) _eventTimeDeltaByTrack[_tempoTrack] + deltaForStep;
+				_eventTimeDeltaByTrack[_tempoTrack] = _eventTimeDeltaByTrack[_tempoTrack] + deltaForStep;
 			}
 			_isRendering = false;
 		}
 
 		private void SendMidiTempoChange(int midiTempo) {
-			var delta = (int)_eventTimeDeltaByTrack[_tempoTrack];
+			var delta = (int)Math.Round(_eventTimeDeltaByTrack[_tempoTrack]);
 			var tempoChange = new TempoChange { Tempo = midiTempo };
 			var midiEvent = new MidiEvent(tempoChange.ToMessage(), delta);
 			_tempoTrack.Add(midiEvent);
 		}
 
 		private void SendMidiTimeSignatureChange(int patternBeats, int patternBeatUnit) {
-			var delta = (int)_eventTimeDeltaByTrack[_tempoTrack];
+			var delta = (int)Math.Round(_eventTimeDeltaByTrack[_tempoTrack]);
 			var tsChange = new TimeSignature { Numerator = (byte) patternBeats, Denominator = (byte) patternBeatUnit };
 			var midiEvent = new MidiEvent(tsChange.ToMessage(), delta);
 			_tempoTrack.Add(midiEvent);

@@ -100,6 +100,23 @@ namespace Tordevex.Sounds.Tests
         }
 
         [Fact]
+        public void StepsOfAFractionOfATickDoNotDriftAndTheSameRendererMixesDownAgain()
+        {
+            // 96 ticks a beat in five steps: 19.2 ticks a step, from tick 528 on.
+            var fives = _project.AddPattern("Fives", 2, 5);
+            _project.AddTrack(fives, _project.Kick, 5, 9);
+            _project.AddPart(fives, 1);
+            var renderer = new MidiRenderer(_project.Data) {MIDIFileName = _project.Path("song.mid")};
+
+            renderer.MixDown();
+            var first = File.ReadAllBytes(renderer.MIDIFileName);
+            renderer.MixDown();
+
+            Assert.Equal(first, File.ReadAllBytes(renderer.MIDIFileName));
+            Assert.Equal(new[] {"624 note 10 36 127", "701 note 10 36 127", "701 MetaEvent"}, Events(new MidiFile(renderer.MIDIFileName, false).Events[1]).Skip(4));
+        }
+
+        [Fact]
         public void NoFileIsWrittenWhenStoppedOrWithoutADrumChannel()
         {
             Render(0, true);
