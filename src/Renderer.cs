@@ -169,6 +169,9 @@ namespace Tordevex.Sounds
             try
             {
                 _isAbort = false;
+                // Each mixdown starts at time zero.
+                _currentSongOffset = 0;
+                _currentSongOffsetTimeSpan = TimeSpan.Zero;
                 if (!Directory.Exists(_tempDirectory))
                     Directory.CreateDirectory(_tempDirectory);
 
@@ -259,6 +262,11 @@ namespace Tordevex.Sounds
                 Directory.Delete(_tempDirectory, true);
 
             _padByteCache.Clear();
+
+            // The mixers left after a master or stereo file is written, or after an abort.
+            foreach (var mixer in _mixersByPadID.Values)
+                mixer.Dispose();
+            _mixersByPadID.Clear();
         }
 
         private void ProcessKitSamples()
@@ -370,9 +378,7 @@ namespace Tordevex.Sounds
                 }
 
                 part++;
-                // The divisor counts every SongPart row in the project, not only this song's
-                // parts.
-                var percent = 100f*part/_project.SongPart.Count;
+                var percent = 100f*part/songParts.Length;
                 OnPercentChanged((int) percent);
             }
 

@@ -78,6 +78,11 @@ namespace Tordevex.Sounds.Tests
             Assert.Equal(6 * Step + 100, Frames(Master));
             Assert.Equal(new[] {"Processing sample data", "Rendering song", "Rendering part 0 [Beat]", "100%", "Processing WAV data", "Saving mixdown to disk", "complete"}, _log);
             Assert.False(Directory.Exists(renderer.TempDirectory));
+
+            // The same renderer mixes down again from the start.
+            var first = File.ReadAllBytes(Master);
+            renderer.MixDown();
+            Assert.Equal(first, File.ReadAllBytes(Master));
         }
 
         [Fact]
