@@ -94,7 +94,7 @@ namespace Tordevex.Sounds.NAudioUtil
         /// start is a byte offset, divided by the sample size to index the typed view; mono input
         /// is copied to both channels.
         /// </summary>
-        private void ReadSamples(WaveBuffer2 waveBuffer, int start, out double left, out double right)
+        private void ReadSamples(WaveBuffer waveBuffer, int start, out double left, out double right)
         {
             if (_inputBytesPerSample == 4)
             {
@@ -128,7 +128,7 @@ namespace Tordevex.Sounds.NAudioUtil
             }
         }
 
-        private void WriteSamples(WaveBuffer2 waveBuffer, int start, double left, double right)
+        private void WriteSamples(WaveBuffer waveBuffer, int start, double left, double right)
         {
             if (_outputBytesPerSample == 4)
             {
@@ -175,8 +175,8 @@ namespace Tordevex.Sounds.NAudioUtil
                 }
                 // Counts whole frames; a trailing partial frame is ignored.
                 int numSamplesRead = numBytesRead / (_inputBytesPerSample * _inputChannels);
-                var sourceWaveBuffer = new WaveBuffer2(_sourceBuffer);
-                var targetWaveBuffer = new WaveBuffer2(array);
+                var sourceWaveBuffer = new WaveBuffer(_sourceBuffer);
+                var targetWaveBuffer = new WaveBuffer(array);
 
                 for (int i = 0; i < numSamplesRead; i++)
                 {
