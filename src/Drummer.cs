@@ -478,7 +478,7 @@ namespace Tordevex.Sounds
 
             // A pattern never runs more than 64 steps, whatever Beats × Divisions is.
             for (int currentStep = 0;
-                 currentStep < Math.Min(currentPattern.Beats*currentPattern.Divisions, 64);
+                 currentStep < Math.Min(currentPattern.Beats*currentPattern.Divisions, ProjectDataSet.StepCount);
                  currentStep++)
             {
                 _stepStarted = DateTime.Now;
@@ -531,7 +531,7 @@ namespace Tordevex.Sounds
                 do
                 {
                     for (int currentStep = 0;
-                         currentStep < Math.Min(currentPattern.Beats*currentPattern.Divisions, 64);
+                         currentStep < Math.Min(currentPattern.Beats*currentPattern.Divisions, ProjectDataSet.StepCount);
                          currentStep++)
                     {
                         _stepStarted = DateTime.Now;

@@ -209,7 +209,7 @@ namespace Tordevex.Sounds {
 			}
 			ProjectDataSet.TrackRow[] tracks = pattern.GetTrackRows();
 			// Step count is capped at 64 regardless of beats times divisions.
-			int stepsInPattern = Math.Min(pattern.Beats*pattern.Divisions, 64);
+			int stepsInPattern = Math.Min(pattern.Beats*pattern.Divisions, ProjectDataSet.StepCount);
 			for (int step = 0; step < stepsInPattern; step++) {
 				// Step flags start at column 4 of the track row, so step 0 is column 4.
 				int beat = 4 + step;

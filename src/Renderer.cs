@@ -21,7 +21,7 @@ namespace Tordevex.Sounds
         /// <summary>
         /// Fixed 48 kHz stereo IEEE float output. AddHit accepts only 32-bit sample data.
         /// </summary>
-        readonly WaveFormat _outputFormat = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+        readonly WaveFormat _outputFormat = WaveFormat.CreateIeeeFloatWaveFormat(SoundConstants.DEFAULT_OUTPUT_SAMPLE_RATE, SoundConstants.DEFAULT_OUTPUT_CHANNELS);
         
         private readonly int _maxRandomTimingPercent;
         private readonly int _maxRandomVolumePercent;
@@ -485,7 +485,7 @@ namespace Tordevex.Sounds
 
             // Steps are capped at 64, e.g. 4 beats × 4 divisions = 16 steps, but 16 × 8 is cut to
             // 64.
-            for (var patternStep = 0; patternStep < Math.Min(pattern.Beats * pattern.Divisions, 64); patternStep++)
+            for (var patternStep = 0; patternStep < Math.Min(pattern.Beats * pattern.Divisions, ProjectDataSet.StepCount); patternStep++)
             {
                 // The first beat is accented at volume 1, later beats play at 0.75.
                 if (patternStep == 0)
@@ -512,7 +512,7 @@ namespace Tordevex.Sounds
             var tracks = pattern.GetTrackRows();
 
             // loop for patterns...
-            for (var patternStep = 0; patternStep < Math.Min(pattern.Beats * pattern.Divisions, 64); patternStep++)
+            for (var patternStep = 0; patternStep < Math.Min(pattern.Beats * pattern.Divisions, ProjectDataSet.StepCount); patternStep++)
             {
                 // The metronome clicks only on the first step of each beat.
                 if (_options.IncludeMetronome && patternStep % pattern.Divisions == 0)

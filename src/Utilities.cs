@@ -11,7 +11,7 @@ namespace Tordevex.Sounds
         {
             // 10000 ticks per millisecond, with the fraction kept, e.g. 0.5 ms gives 5000 ticks.
             // TimeSpan.FromMilliseconds rounds to whole milliseconds.
-            return TimeSpan.FromTicks((long)(10000000 * milliseconds / 1000));
+            return TimeSpan.FromTicks((long)(TimeSpan.TicksPerSecond * milliseconds / 1000));
         }
 
         public static double CalculatePatternLengthMillis(ProjectDataSet.PatternRow pattern, ProjectDataSet.SongRow song)
