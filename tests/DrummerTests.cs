@@ -179,10 +179,12 @@ namespace Tordevex.Sounds.Tests
             // The count-in bar of the starting part's pattern, then parts 0 and 1; part 2 has no repeats.
             var countIn = new[] {MetronomeFirstBeat, MetronomeOtherBeats, MetronomeOtherBeats, MetronomeOtherBeats};
             Assert.Equal(countIn.Concat(new[] {1, 1, 2, 2, 2}), Played());
-            var songEvents = Events().Where(e => !e.StartsWith("step")).ToArray();
-            Assert.Equal(new[] {"started", "part 0", "repeat 0/2", "pattern Beat", "part 0", "repeat 1/2", "pattern Beat",
-                                "part 1", "repeat 0/3", "pattern Fill", "part 1", "repeat 1/3", "pattern Fill",
-                                "part 1", "repeat 2/3", "pattern Fill", "part 2", "stopped"}, songEvents.Where((e, i) => e != (i > 0 ? songEvents[i - 1] : null)).ToArray());
+            // A part and its repeat are recorded together, so they may be raised in either order.
+            Assert.Equal(new[] {"started", "repeat 0/2", "pattern Beat", "repeat 1/2", "pattern Beat", "repeat 0/3", "pattern Fill",
+                                "repeat 1/3", "pattern Fill", "repeat 2/3", "pattern Fill", "stopped"},
+                         Events().Where(e => !e.StartsWith("step") && !e.StartsWith("part")));
+            var parts = Events().Where(e => e.StartsWith("part")).ToArray();
+            Assert.Equal(new[] {"part 0", "part 1", "part 2"}, parts.Where((e, i) => i == 0 || e != parts[i - 1]));
         }
 
         [Fact]
@@ -194,8 +196,7 @@ namespace Tordevex.Sounds.Tests
             var second = _project.AddPart(fill, 1);
 
             _drummer.Play(second, true);
-            WaitFor("part 0");
-            WaitFor("part 1", 2);
+            Assert.True(SpinWait.SpinUntil(() => Played().Length >= 3, 10000));
             _drummer.Stop();
 
             Assert.Equal(new[] {2, 1, 2}, Played().Take(3));
