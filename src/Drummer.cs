@@ -8,7 +8,6 @@ using NAudio.Wave;
 using RhythmRascal.Util;
 using RhythmRascal.Data;
 using Buffer=Microsoft.DirectX.DirectSound.SecondaryBuffer;
-using Thread = System.Threading.Thread;
 
 namespace Tordevex.Sounds
 {
@@ -246,7 +245,7 @@ namespace Tordevex.Sounds
         /// </summary>
         public bool ValidateSampleFile(string filename)
         {
-            using (var w1 = new WaveFileReader(filename))
+            using (new WaveFileReader(filename))
             {
                 return true;
             }

@@ -27,7 +27,6 @@ namespace Tordevex.Sounds
         public void Play(int velocity)
         {
             var channelMessage = new ChannelMessage(ChannelCommand.NoteOn /*NoteOn */, _drumChannel, _midiNote, velocity);
-            var midiEvent = new MidiEvent(channelMessage, 0 /* time to play the event*/);
 
             _outputDevice.Send(channelMessage);
         }

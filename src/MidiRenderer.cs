@@ -212,9 +212,9 @@ namespace Tordevex.Sounds {
 			int stepsInPattern = Math.Min(pattern.Beats*pattern.Divisions, ProjectDataSet.StepCount);
 			for (int step = 0; step < stepsInPattern; step++) {
 				// Step flags start at column 4 of the track row, so step 0 is column 4.
-				int beat = 4 + step;
+				int stepColumnIndex = 4 + step;
 				foreach (ProjectDataSet.TrackRow track in tracks) {
-					if (track.PadRow != null && !track.PadRow.IsMute && !track.IsNull(beat) && ((bool) track[beat])) {
+					if (track.PadRow != null && !track.PadRow.IsMute && !track.IsNull(stepColumnIndex) && ((bool) track[stepColumnIndex])) {
 						int midiNoteID = GetPadMidiNoteID(track.PadRow);
 						if (midiNoteID != -1) {
 							var eventTrack = _tracksByPad[track.PadRow];
