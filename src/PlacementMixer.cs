@@ -20,7 +20,7 @@ namespace Tordevex.Sounds {
 
 		private void Initialize(WaveFormat waveFormat) {
 			_waveFormat = waveFormat;
-			// Holds half a second of audio at 32-bit float stereo, e.g. 88200 samples per second
+			// Holds a quarter second of audio at 32-bit float stereo, e.g. 44100 samples per second
 			// give 88200 bytes.
 			_bufferSize = _waveFormat.SampleRate*2;
 			_inputBuffer = new byte[_bufferSize];
