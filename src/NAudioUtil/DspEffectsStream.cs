@@ -174,13 +174,13 @@ namespace Tordevex.Sounds.NAudioUtil
                     return numBytesRead;
                 }
                 // Counts whole frames; a trailing partial frame is ignored.
-                int numSamplesRead = numBytesRead / (_inputBytesPerSample * _inputChannels);
+                int numSamplesRead = numBytesRead / inputFrameBytes;
                 var sourceWaveBuffer = new WaveBuffer(_sourceBuffer);
                 var targetWaveBuffer = new WaveBuffer(array);
 
                 for (int i = 0; i < numSamplesRead; i++)
                 {
-                    int startOfSourceByte = i * _inputBytesPerSample * _inputChannels;
+                    int startOfSourceByte = i * inputFrameBytes;
                     double inputLeft, inputRight;
                     ReadSamples(sourceWaveBuffer, startOfSourceByte, out inputLeft, out inputRight);
                     Process(ref inputLeft, ref inputRight);
